@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using DrameTec.Postback4;
 using Xunit;
 
 namespace DrameTec.Postback4.Tests
