@@ -7,7 +7,12 @@
 
 	public string Hello(string name)
 	{
-		ExecAtClient("document.title = 'Hello, " + name.Replace("'", "\\'") + "';");
+		ExecAtClient("document.title = 'Hello, " + name.Replace("\\", "\\\\").Replace("'", "\\'") + "';");
 		return "Hello, " + name + "!";
+	}
+
+	public string Pad(string text, int width)
+	{
+		return text.PadLeft(width);
 	}
 </script>

@@ -92,6 +92,7 @@ namespace DrameTec.Postback4.Tests
 		[InlineData("<ob_post eventname=\"Multiply\"></ob_post>", "ServerMethodNotImplemented", "Could not find a method named 'Multiply'.")]
 		[InlineData("<ob_post eventname=\"Divide\"><param name=\"a\"><![CDATA[84]]></param><param name=\"b\"><![CDATA[]]></param></ob_post>", "InvalidCastException", " Parameter 'b' should be Int32.")]
 		[InlineData("<ob_post eventname=\"Divide\"><param name=\"a\"><![CDATA[84]]></param><param name=\"b\"><![CDATA[0]]></param></ob_post>", "DivideByZeroException", "Attempted to divide by zero.")]
+		[InlineData("<ob_post eventname=\"Pad\"><param name=\"text\"><![CDATA[a]]></param><param name=\"width\"><![CDATA[-1]]></param></ob_post>", "ArgumentOutOfRangeException", "\\nParameter name: totalWidth")]
 		[InlineData("<ob_post><param name=\"a\"><![CDATA[84]]></param></ob_post>", "Exception", "Invalid Postback request!")]
 		public void ErrorsComeBackAsClientErrors(string body, string name, string message)
 		{
